@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
+using MDBHW.Stubs;
+using MDBHW.V1;
+using Xunit;
+
+namespace MDBHW.Tests
+{
+    /// <summary>
+    /// A handler on /dev/NAME, made by stubs/virtual-serial.sh, with the reader stand-in on
+    /// /dev/NAME.reader; it keeps the handler's ShowMsg lines.
+    /// </summary>
+    public class Rig<T> where T : MDBHandler, new()
+    {
+        public readonly T Handler = new T();
+        public readonly MdbReader Reader;
+        public readonly ConcurrentQueue<string> Msgs = new ConcurrentQueue<string>();
+
+        public Rig(string name)
+        {
+            Reader = new MdbReader($"/dev/{name}.reader");
+            Handler.ShowMsg += Msgs.Enqueue;
+            Handler.Init($"/dev/{name}");
+        }
+
+        /// <summary>
+        /// Waits until the handler has shown msg since the mark.
+        /// </summary>
+        public void WaitMsg(int mark, string msg, int seconds = 20) => Until(() => Msgs.Skip(mark).Contains(msg), seconds);
+
+        public static void Until(Func<bool> done, int seconds = 20)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < end, "timed out");
+                Thread.Sleep(50);
+            }
+        }
+    }
+}
