@@ -346,6 +346,7 @@ namespace MDBHW.V1
             port.DataReceived += Port_DataReceived;
             port.Init(com, 9600);//9600
             port.ReceivedTimeThreshold = 1000;//默认先设置1000ms
+            System.Threading.Thread.Sleep(1000);
             //使能刷卡
             SendCMD(DataDto.EMDBCMD.使能刷卡);
             System.Threading.Thread.Sleep(50);
