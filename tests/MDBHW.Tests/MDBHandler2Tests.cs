@@ -5,9 +5,9 @@ using Xunit;
 
 namespace MDBHW.Tests
 {
-    public class MDBHandler2Rig : Rig<MDBHandler2>
+    public class MDBHandler2Rig : Rig
     {
-        public MDBHandler2Rig() : base("ttyMDB1")
+        public MDBHandler2Rig() : base("ttyMDB1", new MDBHandler2())
         {
             // the acknowledgements of Init's commands are handed on before a test pays
             Until(() => Msgs.Contains("State:Idle"));
@@ -29,7 +29,7 @@ namespace MDBHW.Tests
         [Fact]
         public void InitEnablesTheReaderOnce()
         {
-            Rig<MDBHandler2>.Until(() => rig.Reader.Received.Count >= 10);
+            Rig.Until(() => rig.Reader.Received.Count >= 10);
             Assert.Equal(new[] { "14-01", "11-01-00-FF-00-01" }.Concat(StopPayCommands), rig.Reader.Received.Take(10));
             int sent = rig.Reader.Received.Count;
             rig.Handler.Init("/dev/ttyMDB1");
@@ -55,7 +55,7 @@ namespace MDBHW.Tests
             int sent = rig.Reader.Received.Count;
             rig.Handler.StopPay();
             rig.Handler.ReadyPay(2);
-            Rig<MDBHandler2>.Until(() => rig.Reader.Received.Count == sent + 9);
+            Rig.Until(() => rig.Reader.Received.Count == sent + 9);
             Assert.Equal(StopPayCommands.Append("13-00-00-C8-00-01"), rig.Reader.Received.Skip(sent));
             // each StopPay's vend cancel ends in 1004-; the second leaves handler and reader idle
             rig.WaitMsg(mark, "1004-");

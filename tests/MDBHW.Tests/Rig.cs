@@ -12,14 +12,15 @@ namespace MDBHW.Tests
     /// A handler on /dev/NAME, made by stubs/virtual-serial.sh, with the reader stand-in on
     /// /dev/NAME.reader; it keeps the handler's ShowMsg lines.
     /// </summary>
-    public class Rig<T> where T : MDBHandler, new()
+    public class Rig
     {
-        public readonly T Handler = new T();
+        public readonly MDBHandler Handler;
         public readonly MdbReader Reader;
         public readonly ConcurrentQueue<string> Msgs = new ConcurrentQueue<string>();
 
-        public Rig(string name)
+        public Rig(string name, MDBHandler handler)
         {
+            Handler = handler;
             Reader = new MdbReader($"/dev/{name}.reader");
             Handler.ShowMsg += Msgs.Enqueue;
             Handler.Init($"/dev/{name}");
