@@ -38,9 +38,7 @@ namespace MDBHW.Tests
 
             int payOver = 0;
             rig.Handler.PayOver += (s, e) => payOver++;
-            int mark = rig.Msgs.Count;
-            rig.Handler.ReadyPay(1);
-            rig.WaitMsg(mark, "Entry State:PayStart");
+            int mark = rig.PayStart(1);
             rig.Reader.Customer("tap");
             rig.WaitMsg(mark, "Entry State:Idle");
             Assert.Equal(1, payOver);
@@ -49,9 +47,7 @@ namespace MDBHW.Tests
         [Fact]
         public void StopPayDuringAPaymentTakesANewOne()
         {
-            int mark = rig.Msgs.Count;
-            rig.Handler.ReadyPay(1);
-            rig.WaitMsg(mark, "Entry State:PayStart");
+            int mark = rig.PayStart(1);
             int sent = rig.Reader.Received.Count;
             rig.Handler.StopPay();
             rig.Handler.ReadyPay(2);

@@ -32,9 +32,8 @@ namespace MDBHW.Tests
         {
             int payOver = 0;
             rig.Handler.PayOver += (s, e) => payOver++;
-            int mark = rig.Msgs.Count, sent = rig.Reader.Received.Count;
-            rig.Handler.ReadyPay(12.34m);
-            rig.WaitMsg(mark, "Entry State:PayStart");
+            int sent = rig.Reader.Received.Count;
+            int mark = rig.PayStart(12.34m);
             Assert.Equal("13-00-04-D2-00-01", rig.Reader.Received.ElementAt(sent));
             rig.Reader.Customer("tap");
             rig.WaitMsg(mark, "Entry State:Idle");
@@ -47,24 +46,18 @@ namespace MDBHW.Tests
         {
             int erro = 0;
             rig.Handler.ReadyPayErro += (s, e) => erro++;
+            rig.SendCMD(DataDto.EMDBCMD.禁止刷卡);
             int mark = rig.Msgs.Count;
-            rig.Handler.SendCMD(DataDto.EMDBCMD.禁止刷卡);
-            rig.WaitMsg(mark, "00-");
-            mark = rig.Msgs.Count;
             rig.Handler.ReadyPay(1);
             rig.WaitMsg(mark, "Entry State:Idle");
             Assert.Equal(1, erro);
-            mark = rig.Msgs.Count;
-            rig.Handler.SendCMD(DataDto.EMDBCMD.使能刷卡);
-            rig.WaitMsg(mark, "00-");
+            rig.SendCMD(DataDto.EMDBCMD.使能刷卡);
         }
 
         [Fact]
         public void ReaderGivingUpTimesOut()
         {
-            int mark = rig.Msgs.Count;
-            rig.Handler.ReadyPay(1);
-            rig.WaitMsg(mark, "Entry State:PayStart");
+            int mark = rig.PayStart(1);
             rig.Reader.Customer("leave");
             rig.WaitMsg(mark, "Entry State:TimeOut");
             rig.Handler.ReadyPay(1);
@@ -75,9 +68,7 @@ namespace MDBHW.Tests
         [Fact]
         public void CustomerCancelRestartsTheReaderAfter30Seconds()
         {
-            int mark = rig.Msgs.Count;
-            rig.Handler.ReadyPay(1);
-            rig.WaitMsg(mark, "Entry State:PayStart");
+            int mark = rig.PayStart(1);
             int sent = rig.Reader.Received.Count;
             rig.Reader.Customer("cancel");
             rig.WaitMsg(mark, "Entry State:Cancel");
@@ -96,9 +87,7 @@ namespace MDBHW.Tests
             rig.WaitMsg(mark, "00-");
             Assert.Equal(sent + 1, rig.Reader.Received.Count);
 
-            mark = rig.Msgs.Count;
-            rig.Handler.ReadyPay(1);
-            rig.WaitMsg(mark, "Entry State:PayStart");
+            mark = rig.PayStart(1);
             rig.Handler.StopPay();
             rig.WaitMsg(mark, "Entry State:TimeOut");
             Assert.Equal("13-01", rig.Reader.Received.Last());
@@ -108,9 +97,7 @@ namespace MDBHW.Tests
         [Fact]
         public void SendCMDPaysInCents()
         {
-            int mark = rig.Msgs.Count;
-            rig.Handler.SendCMD(DataDto.EMDBCMD.发起付款, 250);
-            rig.WaitMsg(mark, "00-");
+            rig.SendCMD(DataDto.EMDBCMD.发起付款, 250);
             Assert.Equal("13-00-00-FA-00-01", rig.Reader.Received.Last());
         }
 

@@ -27,6 +27,27 @@ namespace MDBHW.Tests
         }
 
         /// <summary>
+        /// ReadyPay, then waits until the reader has acknowledged it; returns the mark before it.
+        /// </summary>
+        public int PayStart(decimal money)
+        {
+            int mark = Msgs.Count;
+            Handler.ReadyPay(money);
+            WaitMsg(mark, "Entry State:PayStart");
+            return mark;
+        }
+
+        /// <summary>
+        /// SendCMD, then waits until the reader's 00 is handed on.
+        /// </summary>
+        public void SendCMD(DataDto.EMDBCMD cmd, int money = 0)
+        {
+            int mark = Msgs.Count;
+            Handler.SendCMD(cmd, money);
+            WaitMsg(mark, "00-");
+        }
+
+        /// <summary>
         /// Waits until the handler has shown msg since the mark.
         /// </summary>
         public void WaitMsg(int mark, string msg, int seconds = 20) => Until(() => Msgs.Skip(mark).Contains(msg), seconds);
