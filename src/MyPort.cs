@@ -181,7 +181,7 @@ namespace MDBHW.V1
             List<byte> datas = new List<byte>();
             for (int i = 0; i < count; i++)
             {
-                datas.AddRange(q.Dequeue());
+                lock (q) datas.AddRange(q.Dequeue());
             }
             DataReceived?.Invoke(this, datas);
         }
@@ -193,7 +193,7 @@ namespace MDBHW.V1
             byte[] datas = new byte[len];
             port.Read(datas, 0, len);
 
-            q.Enqueue(datas);
+            lock (q) q.Enqueue(datas);
             flag.Set();
         }
     }
