@@ -275,7 +275,8 @@ namespace MDBHW.V1
 
         /// <summary>
         /// Polls every 100 ms while the state stays Cancel. If 30 seconds pass without the 1004-
-        /// reply, it sends 重启, waits 5 seconds for the restart and forces Idle.
+        /// reply, it sends 重启, waits 5 seconds for the restart and, if the state is still Cancel,
+        /// sets Idle.
         /// </summary>
         private void ProCancelPay()
         {
@@ -290,8 +291,11 @@ namespace MDBHW.V1
                         SendCMD(DataDto.EMDBCMD.重启);
                         System.Threading.Thread.Sleep(5000);
                         ShowMsg("30秒重启");
-                        state = EMDBState.Idle;
-                        ShowMsg($"Entry State:{state}");
+                        if (state == EMDBState.Cancel)
+                        {
+                            state = EMDBState.Idle;
+                            ShowMsg($"Entry State:{state}");
+                        }
                         return;
                     }
                 }
