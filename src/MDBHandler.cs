@@ -115,8 +115,7 @@ namespace MDBHW.V1
                 case DataDto.EMDBCMD.使能刷卡:
                     break;
                 case DataDto.EMDBCMD.发起付款:
-                    byte[] pay;
-                    buf = data.GetPrice((decimal)money/100, out pay);
+                    buf = data.GetPrice((decimal)money/100, out _);
                     break;
                 case DataDto.EMDBCMD.商品制作成功:
                     break;
